@@ -37,8 +37,8 @@ internal static class SyncTest
                         {
                             id = operation.GetProperty("id").GetString(),
                             estado = "error",
-                            mensaje = "Teléfono duplicado",
-                            res = new { }
+                            error = "Teléfono duplicado",
+                            resultado = new { }
                         });
                         continue;
                     }
@@ -46,21 +46,21 @@ internal static class SyncTest
                     object result = new { };
                     if (type == "register_family")
                     {
-                        var data = operation.GetProperty("datos");
+                        var data = operation.GetProperty("carga");
                         // Server child ids are 200 plus the child's position, so the first two
                         // children get 200 and 201. The mapping sent back pairs each
                         // local_child_id with the same id that goes into the catalog below.
                         var children = data.GetProperty("ninos").EnumerateArray()
                             .Select((x, index) => new
                             {
-                                local_child_id = x.GetProperty("local_child_id").GetInt32(),
+                                local_child_id = x.GetProperty("id").GetInt32(),
                                 id = 200 + index
                             }).ToArray();
                         catalog.Clients.Add(new ClientDto
                         {
                             Id = 99,
                             FirstName = data.GetProperty("nombre").GetString() ?? "",
-                            LastName = data.GetProperty("apellidos").GetString() ?? "",
+                            LastName = data.GetProperty("apellido").GetString() ?? "",
                             Phone = data.GetProperty("telefono").GetString() ?? ""
                         });
                         foreach (var child in data.GetProperty("ninos").EnumerateArray()
@@ -77,7 +77,7 @@ internal static class SyncTest
                             });
                         result = new
                         {
-                            local_client_id = data.GetProperty("local_client_id").GetInt32(),
+                            local_client_id = data.GetProperty("cliente_id").GetInt32(),
                             cliente_id = 99,
                             ninos = children
                         };
@@ -93,7 +93,7 @@ internal static class SyncTest
                     {
                         id = operation.GetProperty("id").GetString(),
                         estado = "procesada",
-                        res = result
+                        resultado = result
                     });
                 }
                 return new HttpResponseMessage(System.Net.HttpStatusCode.OK)
@@ -101,7 +101,7 @@ internal static class SyncTest
                     Content = new StringContent(JsonSerializer.Serialize(new
                     {
                         ok = true,
-                        resultados = results
+                        operaciones = results
                     }), System.Text.Encoding.UTF8, "application/json")
                 };
             }
@@ -113,7 +113,7 @@ internal static class SyncTest
                 Content = new StringContent(JsonSerializer.Serialize(new
                 {
                     ok = true,
-                    catalog
+                    catalogo = catalog
                 }), System.Text.Encoding.UTF8, "application/json")
             };
         }
@@ -140,7 +140,7 @@ internal static class SyncTest
 
         using var handler = new FakeServer(catalog);
         using var api = new ApiClient(store, handler);
-        store.RecordSale(new() { [200] = 1 }, null, "efectivo", 20);
+        store.RecordSale(new Dictionary<int, int> { [200] = 1 }, null, "efectivo", 20);
         Check(store.CashExpected() == 370, "caja suma movimiento local al total web");
         handler.Fail = true;
         try
@@ -161,7 +161,7 @@ internal static class SyncTest
         handler.OnCatalog = () =>
         {
             handler.OnCatalog = null;
-            store.RecordSale(new() { [200] = 1 }, null, "efectivo", 20);
+            store.RecordSale(new Dictionary<int, int> { [200] = 1 }, null, "efectivo", 20);
         };
         await api.SyncAsync();
         // OnCatalog runs while the catalog is downloaded, after the post. A sale recorded then
@@ -193,7 +193,7 @@ internal static class SyncTest
         var familyId = store.RegisterFamily("María", "Prueba", "4431234567", ["Sofía", "Luis"]);
         // Families made offline get a negative temporary id until the server assigns a real one.
         Check(familyId < 0 && store.Children(familyId).Count == 2, "familia y niños nuevos quedan disponibles sin red");
-        store.RechargePackages(familyId, null, new() { [100] = 1 }, "efectivo", 100);
+        store.RechargePackages(familyId, null, new Dictionary<int, int> { [100] = 1 }, "efectivo", 100);
         Check(store.Clients().Single(x => x.Id == familyId).AvailableMinutes == 30 &&
               store.CashExpected() == 65, "recarga offline acredita minutos y efectivo a familia temporal");
         using var handler = new FakeServer(catalog);
@@ -228,7 +228,7 @@ internal static class SyncTest
         var rejectedFamily = rejectedStore.RegisterFamily("Otra", "Familia",
             "4437654321", ["Niña"]);
         rejectedStore.OpenCash(0);
-        rejectedStore.RechargePackages(rejectedFamily, null, new() { [100] = 1 },
+        rejectedStore.RechargePackages(rejectedFamily, null, new Dictionary<int, int> { [100] = 1 },
             "tarjeta", null);
         // A separate catalog instance, so the rejecting server cannot change the first scenario's
         // data.
