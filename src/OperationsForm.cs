@@ -23,7 +23,14 @@ public sealed class OperationsForm : Form
   private readonly TextBox _expenseReference = new() { Width = 390 };
   private readonly NumericUpDown _counted = RegisteredEntryDialog.Money();
   private readonly TextBox _observations = new() { Width = 390 };
-  private readonly DataGridView _products = RegisteredEntryDialog.Grid("Id", "Producto", "Precio", "Existencia", "Cantidad");
+  private readonly DataGridView _products = new()
+  {
+    Width = 900,
+    Height = 320,
+    AllowUserToAddRows = false,
+    RowHeadersVisible = false,
+    AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill
+  };
   private readonly ComboBox _saleClient = RegisteredEntryDialog.Combo();
   private readonly ComboBox _saleMethod = RegisteredEntryDialog.PaymentCombo();
   private readonly NumericUpDown _saleReceived = RegisteredEntryDialog.Money();
@@ -108,11 +115,9 @@ public sealed class OperationsForm : Form
 
   private Control SalePanel()
   {
-    _products.Columns[0].Visible = false;
-    _products.ReadOnly = false;
-    foreach (DataGridViewColumn column in _products.Columns) column.ReadOnly = column.Name != "Cantidad";
-    _products.Width = 900;
-    _products.Height = 320;
+    _products.Columns.Add(new DataGridViewTextBoxColumn { Name = "Id", Visible = false, ReadOnly = true });
+    foreach (var name in new[] { "Producto", "Precio", "Existencia" }) _products.Columns.Add(new DataGridViewTextBoxColumn { Name = name, HeaderText = name, ReadOnly = true });
+    _products.Columns.Add(new DataGridViewTextBoxColumn { Name = "Cantidad", HeaderText = "Cantidad" });
     _saleMethod.SelectedIndexChanged += (_, _) => _saleReceived.Enabled = _saleMethod.Text == "efectivo";
     var panel = RegisteredEntryDialog.Stack();
     RegisteredEntryDialog.Add(panel,

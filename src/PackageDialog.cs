@@ -52,11 +52,11 @@ public sealed class PackageDialog : Form
 
     // When a visit is given, the family is fixed to its client and the picker is disabled; if no
     // item matches, nothing is selected and ClientId stays 0.
-    if (visit?.ClientId is int clientId)
+    if (visit is not null)
     {
       for (var index = 0; index < _client.Items.Count; index++)
       {
-        if (_client.Items[index] is Choice<int> item && item.Value == clientId)
+        if (_client.Items[index] is Choice<int> item && item.Value == visit.ClientId)
         {
           _client.SelectedIndex = index;
         }

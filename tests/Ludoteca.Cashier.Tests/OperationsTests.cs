@@ -38,9 +38,12 @@ public sealed class OperationsTests
         Assert.Equal((240, 0, 1), (family.AvailableMinutes, family.LoyaltyProgress, family.LoyaltyRewards));
         Assert.Contains("GANASTE 30 MINUTOS", store.TodaysReceipts().First().Body);
 
+        // "+ Tiempo" on a walk-in card: the dialog names no family, so the visit is recharged alone.
         var walkIn = store.AddQuickEntry("Ana", "4435550101", [("Luis", 100, false)], "tarjeta", null).Single();
-        store.RechargePackages(0, walkIn, package, "efectivo", 65);
+        using var dialog = new PackageDialog(store, store.ActiveVisits().Single());
+        store.RechargePackages(dialog.ClientId, walkIn, package, "efectivo", 65);
         Assert.Equal(60, store.ActiveVisits().Single().AssignedMinutes);
+        Assert.Equal(240, store.Clients().Single(client => client.Id == 10).AvailableMinutes);
     }
 
     [Fact]

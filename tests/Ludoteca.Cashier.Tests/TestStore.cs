@@ -1,5 +1,8 @@
 using Ludoteca.Cashier.Data;
 
+// The tests that open windows share Mono's one WinForms thread state, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Ludoteca.Cashier.Tests;
 
 internal static class TestStore
