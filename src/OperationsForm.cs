@@ -158,11 +158,11 @@ public sealed class OperationsForm : Form
   /// </summary>
   private void Run(Action action)
   {
-    var last = _store.TodaysReceipts().FirstOrDefault()?.Id;
+    var last = _receiptRows.FirstOrDefault()?.Id;
     try { action(); }
     catch (InvalidOperationException error) { MessageBox.Show(this, error.Message, "Ludoteca", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
     RefreshAll();
-    var receipt = _store.TodaysReceipts().FirstOrDefault();
+    var receipt = _receiptRows.FirstOrDefault();
     if (receipt is not null && receipt.Id != last) TicketPrinter.Preview(this, receipt, _store.GetBranch());
   }
 
