@@ -106,7 +106,7 @@ public sealed partial class LocalStore : IDisposable
         if (!File.Exists(target)) return;
         // Opened read-only just to read user_version. It is closed before the file is copied and
         // deleted.
-        using var probe = new SqliteConnection($"Data Source={target};Mode=ReadOnly");
+        using var probe = new SqliteConnection($"Data Source={target};Mode=ReadOnly;Pooling=False");
         probe.Open();
         using var command = probe.CreateCommand();
         command.CommandText = "PRAGMA user_version";
@@ -184,11 +184,14 @@ public sealed partial class LocalStore : IDisposable
             // ParseVisitTariffs reads, so each visit keeps the rates it entered with.
             var snapshot = NormalizeSnapshot(visit.TariffJson, catalog);
             // An upsert keyed on server_id. A visit already known locally keeps its local_id and
-            // has its fields refreshed. A new one gets the local_id "server-{id}".
+            // has its fields refreshed, unless it holds a local change such as an exit or a daycare
+            // charge (sync_status 'pending') while operations are still queued. A new one gets the
+            // local_id "server-{id}".
             Execute(tx, """
             INSERT INTO visits(local_id,server_id,branch_id,branch_name,client_id,child_id,child_name,guardian_name,phone,entered_at_utc,assigned_minutes,tolerance_minutes,charge_mode,tariff_json,quick_entry,daycare,group_id,status,source,sync_status)
             VALUES($local,$server,$branch,$branch_name,$client,$child,$child_name,$guardian,$phone,$entered,$assigned,$tolerance,$mode,$tariff,$quick,$daycare,$group_id,'active','server','synced')
             ON CONFLICT(server_id) DO UPDATE SET branch_id=excluded.branch_id,branch_name=excluded.branch_name,client_id=excluded.client_id,child_id=excluded.child_id,child_name=excluded.child_name,guardian_name=excluded.guardian_name,phone=excluded.phone,entered_at_utc=excluded.entered_at_utc,assigned_minutes=excluded.assigned_minutes,tolerance_minutes=excluded.tolerance_minutes,charge_mode=excluded.charge_mode,tariff_json=excluded.tariff_json,quick_entry=excluded.quick_entry,daycare=excluded.daycare,group_id=excluded.group_id,status='active',sync_status='synced'
+            WHERE visits.sync_status='synced' OR NOT EXISTS (SELECT 1 FROM pending_operations WHERE status IN ('pending','sending'))
             """, ("$local", $"server-{visit.Id}"), ("$server", visit.Id), ("$branch", visit.BranchId), ("$branch_name", visit.BranchName), ("$client", visit.ClientId), ("$child", visit.ChildId), ("$child_name", visit.ChildName), ("$guardian", visit.Guardian), ("$phone", visit.Phone), ("$entered", visit.EnteredAtUtc.ToString("O")), ("$assigned", visit.AssignedMinutes), ("$tolerance", visit.ToleranceMinutes), ("$mode", visit.ChargeMode), ("$tariff", snapshot), ("$quick", visit.QuickEntry), ("$daycare", visit.Daycare), ("$group_id", visit.GroupId));
         }
         SetSetting("operator_name", catalog.Operator.Name, tx);
@@ -381,7 +384,7 @@ public sealed partial class LocalStore : IDisposable
         var normalizedPhone = new string(phone.Where(char.IsDigit).ToArray());
         // A phone number that already has an active visit in any branch blocks a new quick entry.
         // The comparison uses digits only.
-        var duplicateFamily = ActiveVisits(false).FirstOrDefault(x => new string(x.Phone.Where(char.IsDigit).ToArray()) == normalizedPhone);
+        var duplicateFamily = ActiveVisits(false).FirstOrDefault(x => normalizedPhone.Length > 0 && new string(x.Phone.Where(char.IsDigit).ToArray()) == normalizedPhone);
         if (duplicateFamily is not null) throw new InvalidOperationException($"Este teléfono ya tiene a {duplicateFamily.ChildName} en {duplicateFamily.BranchName}. Revisa antes de continuar.");
         var total = Math.Round(children.Sum(x => packages[x.PackageId].Price + (x.Daycare ? branch.DaycarePrice : 0)), 2);
         ValidatePayment(method, total, received);

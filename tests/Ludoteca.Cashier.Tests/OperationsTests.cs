@@ -25,6 +25,18 @@ public sealed class OperationsTests
     }
 
     [Fact]
+    public void AQueuedExitOfAServerVisitOutlivesACatalogSync()
+    {
+        using var store = TestStore.WithCatalog();
+        var catalog = SelfTest.Catalog();
+        catalog.ActiveVisits = [new() { Id = 7, BranchId = 1, BranchName = "Sucursal QA", ClientId = 10, ChildId = 20, ChildName = "José QA", Guardian = "Papá", EnteredAtUtc = DateTimeOffset.UtcNow, AssignedMinutes = 60, ToleranceMinutes = 10 }];
+        store.ReplaceCatalog(catalog);
+        store.Exit([store.ActiveVisits().Single().LocalId], "Papá", "efectivo", 0);
+        store.ReplaceCatalog(catalog);
+        Assert.Empty(store.ActiveVisits());
+    }
+
+    [Fact]
     public void TopUpCreditsMinutesAndTheFifthRechargeGivesThirty()
     {
         using var store = TestStore.WithCatalog();
