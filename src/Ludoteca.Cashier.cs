@@ -1,10 +1,5 @@
-using System.Drawing.Drawing2D;
 using System.Drawing.Printing;
-using System.Net.Http.Json;
-using System.Security.Cryptography;
 using System.Text.Json;
-using System.Text.Json.Serialization;
-using Microsoft.Data.Sqlite;
 
 namespace Ludoteca.Cashier
 {
