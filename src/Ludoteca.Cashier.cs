@@ -181,8 +181,8 @@ namespace Ludoteca.Cashier
             else if (extraSeconds > 0) { status = "extra"; remainder = extraSeconds; charged = assigned; extra = extraMinutes; }
             // Prices come from the JSON snapshot stored on the visit, not from the current branch
             // settings. An unreadable snapshot gives price 0, so nothing is charged.
-            var channels = ParseTariffs(visit.TariffJson);
-            var blocks = ChargeBlocks(extra, channels.Price, channels.Tiers);
+            var tariff = ParseTariffs(visit.TariffJson);
+            var blocks = ChargeBlocks(extra, tariff.Price, tariff.Tiers);
             return new TimeState(status, TimeSpan.FromSeconds(elapsed),
                 TimeSpan.FromSeconds(remainder), total, charged, extraMinutes, extra,
                 blocks.Sum(x => x.Subtotal), blocks);
