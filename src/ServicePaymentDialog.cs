@@ -62,16 +62,11 @@ public sealed class ServicePaymentDialog : Form
 {
   private readonly ComboBox _method = RegisteredEntryDialog.PaymentCombo();
   private readonly NumericUpDown _received = RegisteredEntryDialog.Money();
-  /// <summary>
-  /// Stored but not read; the click handler uses the captured constructor argument.
-  /// </summary>
-  private readonly decimal _total;
   public string PaymentMethod => _method.Text;
   public decimal? Received => _method.Text == "efectivo" ? _received.Value : null;
 
   public ServicePaymentDialog(string title, string detail, decimal total)
   {
-    _total = total;
     Text = title;
     Width = 460;
     Height = 390;
