@@ -26,7 +26,7 @@ internal static class SyncTest
                 using var document = JsonDocument.Parse(payload);
                 var results = new List<object>();
                 foreach (var operation in document.RootElement.GetProperty("operaciones").EnumerateArray())
-                    {
+                {
                     var type = operation.GetProperty("tipo").GetString() ?? "";
                     OperationTypes.Add(type);
                     // A rejected sign-up is answered with an error status and an empty result, and
