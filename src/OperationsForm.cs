@@ -231,11 +231,7 @@ public sealed class OperationsForm : Form
   private void Sell()
   {
     _products.EndEdit();
-    var items = new Dictionary<int, int>();
-    foreach (DataGridViewRow row in _products.Rows)
-    {
-      if (int.TryParse(Convert.ToString(row.Cells["Cantidad"].Value), out var quantity) && quantity > 0) items[Convert.ToInt32(row.Cells["Id"].Value)] = quantity;
-    }
+    var items = PackageDialog.ReadSelections(_products);
     var clientId = _saleClient.SelectedItem is Choice<int> { Value: not 0 } choice ? choice.Value : (int?)null;
     Run(() => _store.RecordSale(items, clientId, _saleMethod.Text, _saleMethod.Text == "efectivo" ? _saleReceived.Value : null));
   }

@@ -124,10 +124,10 @@ public sealed class PackageDialog : Form
   /// Blank or unparsable quantities count as 0, and only packages with a positive quantity are
   /// returned.
   /// </summary>
-  private Dictionary<int, int> ReadSelections()
+  internal static Dictionary<int, int> ReadSelections(DataGridView grid)
   {
     var values = new Dictionary<int, int>();
-    foreach (DataGridViewRow row in _grid.Rows)
+    foreach (DataGridViewRow row in grid.Rows)
     {
       var quantity = int.TryParse(Convert.ToString(row.Cells["Cantidad"].Value), out var parsed) ? parsed : 0;
       if (quantity > 0)
@@ -141,7 +141,7 @@ public sealed class PackageDialog : Form
 
   private void UpdateTotals()
   {
-    var selections = ReadSelections();
+    var selections = ReadSelections(_grid);
     // Example: two packages at 150.00 and one at 90.00 give a total of 390.00.
     var total = selections.Sum(item => _packages[item.Key].Price * item.Value);
     _total.Text = $"TOTAL: {total:C2}";
@@ -157,7 +157,7 @@ public sealed class PackageDialog : Form
     {
       return;
     }
-    var selections = ReadSelections();
+    var selections = ReadSelections(_grid);
     // A disabled picker means the family came from the visit, so ClientId 0 is only rejected when
     // staff could have chosen one.
     if (selections.Count == 0 || (ClientId == 0 && _client.Enabled))
